@@ -172,5 +172,5 @@ internal sealed class FamilyDeviceClient : IDisposable
 
     public void Dispose() => http.Dispose();
 
-    private sealed record Enrollment(string Id, string ChildId, string Token, DateTime ExpiresUtc);
+    internal sealed record Enrollment(string Id, string ChildId, string Token, DateTime ExpiresUtc);
 }

@@ -121,10 +121,10 @@ internal static class GuardFamilyConnectionChecks
         var handler = new Transport(childId, deviceId);
         using var connection = new GuardFamilyConnection(store, handler);
         check(!connection.Restore(), "Absent protected enrollment reported configured");
-        static string enrollment(string id, string deviceId, string endpoint = "https://cytalix.com/api/")
+        static string enrollment(string id, string deviceId, string endpoint = "https://family-service.example/api/")
             => JsonSerializer.Serialize(new
-            { PublicEndpointOrigin = endpoint, DeviceId = deviceId, ChildId = id,
-                DeviceKey = new string('C', 64), Expires = DateTime.UtcNow.AddDays(1) });
+            { Endpoint = endpoint, Id = deviceId, ChildId = id,
+                Token = new string('C', 64), ExpiresUtc = DateTime.UtcNow.AddDays(1) });
         // Refused mismatch/substitution branches must not create the first protected key.
         void refusal(Action action, string label)
         {
@@ -134,8 +134,8 @@ internal static class GuardFamilyConnectionChecks
                 UnauthorizedAccessException or IOException or ArgumentException) { refused = true; }
             check(refused, label);
         }
-        // Both refusals must throw before writing, which line 216 confirms by finding no device
-        // file.
+        // Both refusals must throw before writing, which the check after them confirms by finding
+        // no device file.
         refusal(() => connection.SaveEnrollment(enrollment(Guid.NewGuid().ToString("N"), deviceId)), "Wrong child enrolled in guard");
         refusal(() => connection.SaveEnrollment(enrollment(childId, deviceId, "https://attacker.invalid/api/")), "Wrong endpoint enrolled in guard");
         check(store.ReadFamilyFile("family-device.bin") is null, "Refused enrollment wrote key");
@@ -241,8 +241,8 @@ internal static class GuardFamilyConnectionChecks
             AccountBearer |= request.Headers.Authorization is not null;
             return new(System.Net.HttpStatusCode.OK)
             { Content = new StringContent(JsonSerializer.Serialize(new
-            { Id = deviceId, ChildId = this.ChildId, DisplayName = "Synthetic child", LocalClockSeconds = 60,
-                Paused, Effects = Array.Empty<string>(), Revision, CompleteAction = "not-applied" }),
+            { Id = deviceId, ChildId = this.ChildId, Name = "Synthetic child", DailyMinutes = 60,
+                Paused, ApprovedApps = Array.Empty<string>(), Revision, EnforcementStatus = "not-applied" }),
                 Encoding.UTF8, "application/json") };
         }
     }

@@ -98,7 +98,7 @@ internal static class PilotForms
         var inventory = fixture
             ? new ChildAccountInventory([
                 new ChildWindowsAccount("Barn · eksempel", "S-1-5-21-101-202-303-1001", true, false, false, true),
-                new ChildWindowsAccount("Forælder · eksempel", parentSid, true, true, false, true)], true)
+                new ChildWindowsAccount("Forælder · eksempel", parentSid, true, true, false, true)], true, "")
             : ChildWindowsAccounts.Read();
         // The parent name comes from matching the current user's SID; without a match "Ikke
         // fundet" is shown.
@@ -156,7 +156,7 @@ internal static class PilotForms
                 if (!readinessCheck.AccountsReady) throw new InvalidOperationException(readinessCheck.Message);
                 if (!PinAuthority.ValidPin(pin.Text)) throw new InvalidOperationException("PIN skal bestå af 6–12 tal.");
                 status.Text = "Kontrollerer installation og forbinder med Family…";
-                var runtime = PilotRuntime.Load(responseVerification: true);
+                var runtime = PilotRuntime.Load(bootstrap: true);
                 // An existing state file holds the earlier trial's PIN; refusing here keeps setup
                 // from overwriting it.
                 if (File.Exists(Path.Combine(GuardStore.ProductionRoot, "guard.json"))) throw new InvalidOperationException("En tidligere pausetest findes allerede. Afinstallér den først; dens PIN bliver ikke overskrevet.");
@@ -185,12 +185,12 @@ internal static class PilotForms
                     // Saved enrollment is read back before polling, so a record that cannot be
                     // restored stops setup before the service is installed.
                     if (!family.Restore()) throw new InvalidDataException("Family kunne ikke gendannes.");
-                    await family.Poll();
+                    await family.Poll(null);
                 }
                 // Service installation is limited to 45 seconds so a stalled install surfaces as
                 // an error instead of leaving the form busy.
                 using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(45));
-                await GuardServiceInstallation.InstallPrepared(runtime.RootPath, runtime.Manifest, deadline.Token);
+                await GuardServiceInstallation.InstallPrepared(runtime.Root, runtime.Manifest, deadline.Token);
                 status.Text = "Pausetesten er installeret. Skift til barnets konto og afprøv Pause og Genoptag på hjemmesiden. Via Windows-forældrekontoen kan du åbne 'Family Forældreadgang' eller afinstallere prøven. Kun denne pausefunktion er klar til kontrolleret afprøvning; resten af børnelåsen er ikke aktiv.";
             }
             catch (Exception exception)

@@ -13,6 +13,15 @@ namespace CytaLix.ChildGuard;
 internal static class PilotRuntime
 {
     /// <summary>
+    /// The rights that let a holder change, replace or re-permission a file or folder; the
+    /// service's own runtime check refuses the same rights.
+    /// </summary>
+    internal const FileSystemRights Writable =
+        FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories | FileSystemRights.AppendData |
+        FileSystemRights.WriteData | FileSystemRights.WriteExtendedAttributes |
+        FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes |
+        FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
+    /// <summary>
     /// With bootstrap true, every observed path is rewritten to admin/SYSTEM full control and users
     /// read-execute; otherwise the paths are only checked.
     /// </summary>
@@ -136,15 +145,10 @@ internal static class PilotRuntime
         if (!administrators.Equals(owner) && !system.Equals(owner) &&
             (installingAdministrator == null || !installingAdministrator.Equals(owner)))
             throw new UnauthorizedAccessException("Installationen har ikke en betroet ejer.");
-        const FileSystemRights writable =
-            FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories | FileSystemRights.AppendData |
-            FileSystemRights.WriteData | FileSystemRights.WriteExtendedAttributes |
-            FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes |
-            FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
         foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             if (rule.AccessControlType == AccessControlType.Allow &&
                 !rule.PropagationFlags.HasFlag(PropagationFlags.InheritOnly) &&
-                (rule.FileSystemRights & writable) != 0 && !rule.IdentityReference.Equals(administrators) &&
+                (rule.FileSystemRights & Writable) != 0 && !rule.IdentityReference.Equals(administrators) &&
                 !rule.IdentityReference.Equals(system) && !rule.IdentityReference.Equals(installer) &&
                 (installingAdministrator == null || !installingAdministrator.Equals(rule.IdentityReference)))
                 throw new UnauthorizedAccessException("En almindelig bruger kan ændre installationen.");
