@@ -40,6 +40,7 @@ internal static class Program
             ("Family connection", RuleTests.FamilyRules),
             ("session pause", () => { RuleTests.SessionPauseRules(); return Task.CompletedTask; }),
             ("runtime trust", () => { RuleTests.RuntimeTrustRules(); return Task.CompletedTask; }),
+            ("payload", () => { RuleTests.PayloadRules(); return Task.CompletedTask; }),
             ("service installation checks", () => GuardServiceInstallationChecks.Run(check)),
             ("Family wire checks", () => FamilyWireChecks.Run(check)),
             ("runtime bundle checks", () => { GuardRuntimeBundleChecks.Run(check); return Task.CompletedTask; }),

@@ -213,4 +213,19 @@ internal static class RuleTests
         File.WriteAllText(Path.Combine(sibling.FullName, "guard.dll"), "outside the runtime");
         check(refused(Path.Combine(sibling.FullName, "guard.dll"), installed.Root), "A file beside ChildRuntime was accepted");
     }
+
+    internal static void PayloadRules()
+    {
+        var (folder, _) = Fixture();
+        var executable = Path.Combine(folder.FullName, "CYTALIX.ChildGuard.exe");
+        File.WriteAllText(executable, "payload fixture");
+        var bytes = File.ReadAllBytes(executable);
+        var manifest = new ChildPayloadManifest("1.0.0", [new("CYTALIX.ChildGuard.exe", bytes.Length, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)))]);
+        var payload = new ChildProtectedPayload(ChildPayloadKind.GuardPilot);
+        check(!Refused<InvalidDataException>(() => payload.Verify(folder.FullName, manifest)), "A payload matching its manifest was refused");
+        check(Refused<InvalidDataException>(() => payload.Verify(folder.FullName, manifest with { Files = [new("other.dll", bytes.Length, manifest.Files[0].Sha256)] })),
+            "A manifest without the guard executable was accepted");
+        File.WriteAllText(executable, "payload fixturE");
+        check(Refused<InvalidDataException>(() => payload.Verify(folder.FullName, manifest)), "A changed payload file was accepted");
+    }
 }
