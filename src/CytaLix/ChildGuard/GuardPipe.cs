@@ -21,8 +21,8 @@ internal static class GuardPipe
     { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 3 };
 
     /// <summary>
-    /// A single-instance pipe created as the first instance, so a second server, or a squatter that
-    /// came first, cannot hold the same name.
+    /// A single-instance pipe that must be the first instance of its name: a second server cannot
+    /// claim the name, and a server that came first makes Create fail rather than share it.
     /// </summary>
     internal static NamedPipeServerStream Create(string name, GuardState state, bool fixture)
     {
