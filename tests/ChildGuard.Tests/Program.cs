@@ -27,7 +27,6 @@ internal static class Program
 
     private static async Task<int> Main()
     {
-        WineExceptionFrames.Install();
         var groups = new (string Name, Func<Task> Run)[]
         {
             ("parent panel and service unlock", JobTests.ParentUnlock),

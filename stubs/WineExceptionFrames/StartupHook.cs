@@ -1,18 +1,18 @@
+// Fixes the Wine host that stands in for Windows on these machines; no part of CYTALIX ChildGuard.
+// Loaded into the program and the test program as a .NET startup hook: DOTNET_STARTUP_HOOKS names
+// this dll by its Windows path (.ci/run, README).
 using System.Runtime.InteropServices;
 
-namespace CytaLix.ChildGuard.Tests;
-
 /// <summary>
-/// Host workaround for running this test program under Debian's Wine 8.0, not part of the product.
 /// Wine's x64 exception dispatcher pushes a frame on the thread's TEB exception list around each
 /// handler it calls, and drops frames left behind only in RtlRestoreContext. The .NET 8 runtime
 /// resumes at a catch block without that call, so the frames stay behind, and the next managed
 /// exception on the thread runs into one of them and crashes or hangs. A stale frame cannot be told
 /// from a live one once its stack memory is reused, so this vectored handler, called first for
 /// every exception, empties the list and lets the search go on through the unwind tables alone.
-/// It is installed only when ntdll is Wine's.
+/// It is installed only on x64 and only when ntdll is Wine's.
 /// </summary>
-internal static class WineExceptionFrames
+internal static class StartupHook
 {
     [DllImport("kernel32.dll")]
     private static extern nint VirtualAlloc(nint address, nuint size, uint type, uint protect);
@@ -29,7 +29,7 @@ internal static class WineExceptionFrames
         0x31, 0xC0, 0xC3,                                                 // xor eax, eax; ret
     ];
 
-    internal static void Install()
+    public static void Initialize()
     {
         if (RuntimeInformation.ProcessArchitecture != Architecture.X64 ||
             !NativeLibrary.TryGetExport(NativeLibrary.Load("ntdll.dll"), "wine_get_version", out _)) return;
