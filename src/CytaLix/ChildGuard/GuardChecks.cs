@@ -31,7 +31,8 @@ internal static class GuardChecks {
             ++count;
         }
         var fixture = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cytalix-guard-fixture-" + Guid.NewGuid().ToString("N")));
-        var identity = System.Security.Principal.WindowsIdentity.GetCurrent().User!;
+        using var current = System.Security.Principal.WindowsIdentity.GetCurrent();
+        var identity = current.User!;
         var store = new GuardStore(fixture, identity);
         store.PrepareFixture();
         // Captured first so the last check can prove the run left the real service registration as

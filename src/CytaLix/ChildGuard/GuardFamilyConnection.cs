@@ -108,7 +108,8 @@ internal static class GuardFamilyConnectionChecks
     /// </summary>
     internal static async Task Run(Action<bool, string> check)
     {
-        var sid = WindowsIdentity.GetCurrent().User!; // trusted local SID only in synthetic store
+        using var current = WindowsIdentity.GetCurrent();
+        var sid = current.User!; // trusted local SID only in synthetic store
         var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cytalix-guard-fixture-" + Guid.NewGuid().ToString("N")));
         var store = new GuardStore(directory, sid);
         store.PrepareFixture();
@@ -165,7 +166,7 @@ internal static class GuardFamilyConnectionChecks
             try { await restarted.Poll(resumed); } catch (InvalidDataException) { rollback = true; }
             check(rollback && restarted.ReadCached() == resumed, "Revision rollback replaced last-known pause");
         }
-        handler.ChildId = Guid.NewGuid().ToString("N");
+        handler.ChildId = Guid.NewGuid().ToString("N"); handler.Revision = 5;
         bool mismatch = false;
         try { await connection.Poll(resumed); } catch (InvalidDataException) { mismatch = true; }
         check(mismatch && connection.ReadCached() == resumed, "Another child's policy replaced cache");
