@@ -19,8 +19,8 @@ using Microsoft.Win32.SafeHandles;
 namespace CytaLix.ChildGuard{
 internal sealed class WindowsChildSessions:IChildSessionAccess
 {
- private GuardState fc;
- public WindowsChildSessions(GuardState binding)=>fc=binding;
+ private GuardState binding;
+ public WindowsChildSessions(GuardState binding)=>this.binding=binding;
  [DllImport("wtsapi32.dll",EntryPoint="WTSQuerySessionInformationW",SetLastError=true,CharSet=CharSet.Unicode)]
  private static extern bool WTSQuerySessionInformation(IntPtr server,uint session,int field,out IntPtr data,out uint bytes);
  [DllImport("wtsapi32.dll",EntryPoint="WTSEnumerateSessionsW",SetLastError=true)]
@@ -80,10 +80,10 @@ internal sealed class WindowsChildSessions:IChildSessionAccess
  {
   RequireSystem();
   // The bound accounts are revalidated on every call rather than trusted from the stored binding.
-  GuardInstallation.ValidateAccounts(JALRETOR.ChildWindowsAccounts.Read(),fc.ChildSid,fc.ParentSid);
+  GuardInstallation.ValidateAccounts(JALRETOR.ChildWindowsAccounts.Read(),binding.ChildSid,binding.ParentSid);
   // Session 0 and any SID other than the bound child are refused before any token is read, so a
   // caller cannot steer a disconnect onto a parent or service session.
-  if(session==0||expectedChildSid!=fc.ChildSid||expectedChildSid==fc.ParentSid)throw new UnauthorizedAccessException("Only the bound standard child session may be paused");
+  if(session==0||expectedChildSid!=binding.ChildSid||expectedChildSid==binding.ParentSid)throw new UnauthorizedAccessException("Only the bound standard child session may be paused");
   bool found=WTSQueryUserToken(session,out SafeAccessTokenHandle token);using(token){
    if(!found||token.IsInvalid)return false;using var identity=new WindowsIdentity(token.DangerousGetHandle());
    // The token is checked again here, so a session that now belongs to someone else, or to a
