@@ -337,9 +337,9 @@ internal static class GuardChecks {
         // A partial file from an interrupted install must block reinstall, and Read must fail with
         // JsonException instead of resetting the file.
         File.WriteAllText(Path.Combine(root.FullName, "guard.json"), "interrupted initialization");
-        bool silentReset = false;
-        try { store.InitializeForInstallation(initial); } catch (IOException) { silentReset = true; }
-        check(silentReset && File.ReadAllText(Path.Combine(root.FullName, "guard.json")) == "interrupted initialization", "Incomplete state silently reset");
-        bool incompleteWasAccepted = false; try { store.Read(); } catch (System.Text.Json.JsonException) { incompleteWasAccepted = true; } check(incompleteWasAccepted, "Incomplete state did not fail closed");
+        bool resetRefused = false;
+        try { store.InitializeForInstallation(initial); } catch (IOException) { resetRefused = true; }
+        check(resetRefused && File.ReadAllText(Path.Combine(root.FullName, "guard.json")) == "interrupted initialization", "Incomplete state silently reset");
+        bool incompleteRefused = false; try { store.Read(); } catch (System.Text.Json.JsonException) { incompleteRefused = true; } check(incompleteRefused, "Incomplete state did not fail closed");
     }
 }

@@ -174,9 +174,9 @@ internal static class GuardFamilyConnectionChecks
         // The transport blocks forever here, so only the 60 ms cancellation can end the poll.
         using (var stopping = new CancellationTokenSource(TimeSpan.FromMilliseconds(60)))
         {
-            bool rollback = false;
-            try { await connection.Poll(resumed, stopping.Token); } catch (OperationCanceledException) { rollback = true; }
-            check(rollback && connection.ReadCached() == resumed, "Cancelled HTTP request changed cache or did not stop");
+            bool cancelled = false;
+            try { await connection.Poll(resumed, stopping.Token); } catch (OperationCanceledException) { cancelled = true; }
+            check(cancelled && connection.ReadCached() == resumed, "Cancelled HTTP request changed cache or did not stop");
         }
         handler.Block = false;
         refusal(() => store.WriteFamilyFile("../other.bin", new byte[] { 1 }, false), "Private Family path escaped");
