@@ -141,7 +141,7 @@ internal static class PilotRuntime
         // The current user's SID counts as trusted only while the process is elevated, which
         // covers files the installing administrator created before Protect runs.
         var installingAdministrator = currentRole.IsInRole(WindowsBuiltInRole.Administrator)
-            ? (SecurityIdentifier)current.User! : null;
+            ? current.User! : null;
         if (!administrators.Equals(owner) && !system.Equals(owner) &&
             (installingAdministrator == null || !installingAdministrator.Equals(owner)))
             throw new UnauthorizedAccessException("Installationen har ikke en betroet ejer.");

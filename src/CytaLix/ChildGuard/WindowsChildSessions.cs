@@ -181,7 +181,7 @@ internal static class FamilyWireChecks
     // Device calls must never carry an account cookie or Authorization header.
     if(fields.ContainsKey("Cookie")||fields.ContainsKey("Authorization"))throw new InvalidOperationException("Account credential on device wire");
     object response=request==0?new JALRETOR.FamilyDeviceClient.Enrollment(new string('d',32),new string('a',32),new string('B',64),DateTime.UtcNow.AddDays(1)):
-     (object)new JALRETOR.FamilyDevicePolicy(new string('d',32),new string('a',32),"Wire fixture",45,false,[],1,"not-applied");
+     new JALRETOR.FamilyDevicePolicy(new string('d',32),new string('a',32),"Wire fixture",45,false,[],1,"not-applied");
     var data=framed?JsonSerializer.SerializeToUtf8Bytes(response):System.Text.Encoding.UTF8.GetBytes("{}");
     await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 "+(framed?"200 OK":"413 Payload Too Large")+"\r\nContent-Type: application/json\r\nContent-Length: "+data.Length+"\r\nConnection: close\r\n\r\n"),timeout.Token);
     await stream.WriteAsync(data,timeout.Token);
